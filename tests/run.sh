@@ -35,7 +35,7 @@ check pictures 'cmp -s <(printf "\x89PNG\r\n\x1a\n\x01\x02") $W/p.files/image1.p
   grep -q "src=\"p.files/image1.png\"" $W/p.html && grep -q "{\"hasImg\":true}" $W/p.summary'
 check text 'grep -q "Plain words" $W/c.txt && [ ! -e $W/c.request ]'
 
-request $W/d.rtf html; sleep 1; echo '{\rtf1\ansi Late}' > $W/d.rtf
+request $W/d.rtf html; sleep 1; echo '{\rtf1\ansi Late}' > $T/d; mv $T/d $W/d.rtf
 check 'rtf arriving late' 'waitfor $W/d.html && grep -q Late $W/d.html'
 
 while [ $SECONDS -lt 4 ]; do sleep 0.5; done
