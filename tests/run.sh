@@ -12,7 +12,7 @@ check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1))
 # waits up to 10 s for a file
 waitfor() { for i in $(seq 50); do [ -e "$1" ] && return 0; sleep 0.2; done; return 1; }
 # starts the converter on WorkDir $1 as the README does; closing fd 3 releases the lock
-start() { SECONDS=0; mkfifo "$1.in"; timeout 120 xvfb-run -a mono stubs/Caller/bin/Release/net48/Caller.exe $EXE "$1" < "$1.in" >/dev/null & pid=$!; exec 3> "$1.in"; }
+start() { SECONDS=0; mkfifo "$1.in"; timeout 120 xvfb-run -a -s -noreset mono stubs/Caller/bin/Release/net48/Caller.exe $EXE "$1" < "$1.in" >/dev/null & pid=$!; exec 3> "$1.in"; }
 # releases the lock; fails when the converter has not ended within 8 s, else gives its exit code
 stop() { exec 3>&-; for i in $(seq 40); do kill -0 $pid 2>/dev/null || break; sleep 0.2; done; kill -0 $pid 2>/dev/null && return 99; wait $pid; }
 request() { printf '{"fileName":"%s","targetFormat":"%s"}' "$1" "$2" > "$T/r"; mv "$T/r" "${1%.rtf}.request"; }
