@@ -46,6 +46,7 @@ class Program
     {
         int sleepTime = 500; // 500毫秒的检查间隔
         string requestFilePattern = "*.request";
+        int skippedCount = 0; // 跳过的次数，使等待中的请求不阻塞其后的请求
 
         while (true)
         {
@@ -59,7 +60,7 @@ class Program
                     continue;
                 }
 
-                string requestFilePath = requestFiles[0]; // 取第一个.request文件
+                string requestFilePath = requestFiles[skippedCount % requestFiles.Length]; // 取.request文件，越过等待中的请求
                 string requestContent = "";
 
                 // 读取.request文件内容（独占锁定）
@@ -81,6 +82,7 @@ class Program
                     RichTextBox rtb = new RichTextBox();
                     rtb.Rtf = File.ReadAllText(fileName);
                     string text = rtb.Text;
+                    rtb.Dispose();
                     File.WriteAllText(outputFilePath, text, System.Text.Encoding.UTF8);
                 }
                 else
@@ -106,7 +108,8 @@ class Program
             }
             catch (IOException)
             {
-                // 文件不存在或被锁定，跳过本次循环
+                // 文件不存在或被锁定，跳过本次循环，下次取下一个.request文件
+                skippedCount++;
             }
             catch (Exception ex)
             {
@@ -115,7 +118,7 @@ class Program
                 string logFilePath = Path.Combine(workDir, "error.log");
                 File.WriteAllText(logFilePath, "Error processing file: " + ex.Message);
                 Environment.ExitCode = 1;
-                return;
+                Environment.Exit(1);
             }
 
             // 延迟一段时间

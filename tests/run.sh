@@ -13,8 +13,10 @@ check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1))
 waitfor() { for i in $(seq 50); do [ -e "$1" ] && return 0; sleep 0.2; done; return 1; }
 # starts the converter on WorkDir $1 as the README does; closing fd 3 releases the lock
 start() { SECONDS=0; mkfifo "$1.in"; timeout 120 xvfb-run -a -s -noreset mono stubs/Caller/bin/Release/net48/Caller.exe $EXE "$1" < "$1.in" >/dev/null & pid=$!; exec 3> "$1.in"; }
-# releases the lock; fails when the converter has not ended within 8 s, else gives its exit code
-stop() { exec 3>&-; for i in $(seq 40); do kill -0 $pid 2>/dev/null || break; sleep 0.2; done; kill -0 $pid 2>/dev/null && return 99; wait $pid; }
+# fails when the converter has not ended within 8 s, else gives its exit code
+ended() { for i in $(seq 40); do kill -0 $pid 2>/dev/null || break; sleep 0.2; done; kill -0 $pid 2>/dev/null && return 99; wait $pid; }
+# releases the lock, then as ended
+stop() { exec 3>&-; ended; }
 request() { printf '{"fileName":"%s","targetFormat":"%s"}' "$1" "$2" > "$T/r"; mv "$T/r" "${1%.rtf}.request"; }
 
 out=$(mono $EXE); rc=$?
@@ -35,8 +37,9 @@ check pictures 'cmp -s <(printf "\x89PNG\r\n\x1a\n\x01\x02") $W/p.files/image1.p
   grep -q "src=\"p.files/image1.png\"" $W/p.html && grep -q "{\"hasImg\":true}" $W/p.summary'
 check text 'grep -q "Plain words" $W/c.txt && [ ! -e $W/c.request ]'
 
-request $W/d.rtf html; sleep 1; echo '{\rtf1\ansi Late}' > $T/d; mv $T/d $W/d.rtf
-check 'rtf arriving late' 'waitfor $W/d.html && grep -q Late $W/d.html'
+request $W/d.rtf html; sleep 1; echo '{\rtf1\ansi Other}' > $W/g.rtf; request $W/g.rtf html; waitfor $W/g.html; other=$?
+echo '{\rtf1\ansi Late}' > $T/d; mv $T/d $W/d.rtf
+check 'rtf arriving late' '[ $other = 0 ] && waitfor $W/d.html && grep -q Late $W/d.html'
 
 while [ $SECONDS -lt 4 ]; do sleep 0.5; done
 echo '{\rtf1\ansi Still here}' > $W/e.rtf; request $W/e.rtf html
@@ -44,10 +47,8 @@ check lifetime 'waitfor $W/e.html && grep -q "Still here" $W/e.html && stop'
 
 W=$T/err; start $W; waitfor $W/RTFConvert.lock
 printf '{"targetFormat":"html"}' > $W/x.request
-waitfor $W/error.log
-echo '{\rtf1\ansi After}' > $W/f.rtf; request $W/f.rtf html; sleep 1.5
-stop; rc=$?
-check error 'grep -q "^Error processing file:" $W/error.log && [ ! -e $W/f.html ] && [ $rc = 1 ]'
+waitfor $W/error.log; ended; rc=$?; exec 3>&-
+check error 'grep -q "^Error processing file:" $W/error.log && [ $rc = 1 ]'
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
