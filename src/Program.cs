@@ -80,7 +80,7 @@ class Program
                 {
                     outputFilePath = Path.ChangeExtension(fileName, ".txt");
                     RichTextBox rtb = new RichTextBox();
-                    rtb.Rtf = File.ReadAllText(fileName);
+                    rtb.Rtf = rtfContent;
                     string text = rtb.Text;
                     rtb.Dispose();
                     File.WriteAllText(outputFilePath, text, System.Text.Encoding.UTF8);
@@ -158,7 +158,7 @@ class Program
                 byte[] imageData = Convert.FromBase64String(base64Data);
 
                 // 生成图片名称
-                string imageFileName = $"image{index}" + "." + extension;
+                string imageFileName = $"image{index}.{extension}";
                 index++;
 
                 // 图片组合的物理路径
