@@ -117,7 +117,6 @@ class Program
                 // 我们需要在工作目录下生成一个.log文件
                 string logFilePath = Path.Combine(workDir, "error.log");
                 File.WriteAllText(logFilePath, "Error processing file: " + ex.Message);
-                Environment.ExitCode = 1;
                 Environment.Exit(1);
             }
 
